@@ -1,0 +1,9 @@
+namespace FentaRix.Core.Clipboard;
+
+public enum TransferState
+{
+    Running,
+    Completed,
+    Failed,
+    Cancelled,
+}

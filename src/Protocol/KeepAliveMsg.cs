@@ -1,0 +1,3 @@
+namespace FentaRix.Core.Protocol;
+
+public sealed record KeepAliveMsg : Message;

@@ -1,0 +1,3 @@
+namespace FentaRix.Core.Protocol;
+
+public abstract record Message;

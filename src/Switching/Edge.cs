@@ -1,0 +1,9 @@
+namespace FentaRix.Core.Switching;
+
+public enum Edge
+{
+    Left,
+    Right,
+    Top,
+    Bottom,
+}

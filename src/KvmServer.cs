@@ -3,7 +3,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading.Channels;
 using FentaRix.Core.Clipboard;
-using FentaRix.Core.Discovery;
 using FentaRix.Core.Platform;
 using FentaRix.Core.Protocol;
 using FentaRix.Core.Switching;

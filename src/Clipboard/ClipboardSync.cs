@@ -63,7 +63,7 @@ public sealed class ClipboardSync
             var (manifest, localPaths) = FileManifestBuilder.Build(_machineName, paths);
             if (manifest.Entries.Count == 0) return null;
             lock (_gate) _lastFileOffer = new FileOffer(manifest, localPaths);
-            return new ClipboardDataMsg(null, null, Manifest: manifest);
+            return new ClipboardDataMsg(null, null, Files: manifest);
         }
 
         var text = kinds.HasFlag(ClipboardKinds.Text) ? local.Text : null;

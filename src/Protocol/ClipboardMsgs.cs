@@ -16,8 +16,11 @@ public sealed record WheelMsg(int DeltaX, int DeltaY) : Message;
 public sealed record KeyMsg(ushort VirtualKey, ushort ScanCode, bool Extended, bool Down) : Message;
 
 /// <summary>The peer's current clipboard. Empty message clears the peer's clipboard.</summary>
-public sealed record ClipboardDataMsg(string? Text, byte[]? Png, FileManifest? Files) : Message
+public sealed record ClipboardDataMsg(string? Text, byte[]? Png, FileManifest? Files = null) : Message
 {
     public static ClipboardDataMsg Empty { get; } = new(null, null, null);
     public bool IsEmpty => Text is null && Png is null && Files is null;
 }
+
+/// <summary>Asks the peer to answer with its current clipboard, as a <see cref="ClipboardDataMsg"/>.</summary>
+public sealed record ClipboardRequestMsg : Message;

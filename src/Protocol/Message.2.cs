@@ -1,6 +1,6 @@
 namespace FentaRix.Core.Protocol;
 
-public abstract record Message;
+public abstract partial record Message;
 
 public sealed record InfoMsg(string Name, int Width, int Height, OsKind Os, bool IsLaptop,
     ClipboardKinds Accepts, string Version = "")

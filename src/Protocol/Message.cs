@@ -1,3 +1,3 @@
 namespace FentaRix.Core.Protocol;
 
-public abstract record Message;
+public abstract partial record Message;

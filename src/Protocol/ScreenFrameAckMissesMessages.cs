@@ -13,3 +13,9 @@ public sealed record StayAwakeMsg : Message;
 /// produces one flash.
 /// </summary>
 public sealed record FindCursorMsg : Message;
+
+/// <summary>
+/// Controller → Agent. The main PC was locked with LockTogether on: lock
+/// this computer too.
+/// </summary>
+public sealed record LockScreenMsg : Message;

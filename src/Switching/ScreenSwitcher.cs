@@ -58,12 +58,13 @@ public sealed class ScreenSwitcher
     {
         var (width, height) = _online.GetValueOrDefault(Active);
         var (nx, ny) = (_x + dx, _y + dy);
-        if (Cross(EdgeAt(nx, ny, width, height), Math.Clamp(nx, 0, width - 1), Math.Clamp(ny, 0, height - 1), allowed) is { } target)
+        var (cx, cy) = (Math.Clamp(nx, 0, Math.Max(0, width - 1)), Math.Clamp(ny, 0, Math.Max(0, height - 1)));
+        if (Cross(EdgeAt(nx, ny, width, height), cx, cy, allowed) is { } target)
         {
             (x, y) = (target.X, target.Y);
             return target;
         }
-        (x, y) = (_x, _y) = (Math.Clamp(nx, 0, Math.Max(0, width - 1)), Math.Clamp(ny, 0, Math.Max(0, height - 1)));
+        (x, y) = (_x, _y) = (cx, cy);
         return null;
     }
 

@@ -70,12 +70,17 @@ public sealed class KvmServer : ICaptureSink, IDisposable
         private readonly object _motionGate = new();
         private PendingMotion? _openMotion;
 
+        /// <summary>Cancels <see cref="Cts"/> when the server stops; dropped on <see cref="Close"/>, so that a
+        /// connection that has gone leaves nothing on the server's shutdown source.</summary>
+        private readonly CancellationTokenRegistration _shutdownLink;
+
         public Connection(InfoMsg info, SecureChannel secure, string address, CancellationToken shutdown)
         {
             Info = info;
             Secure = secure;
             Address = address;
-            Cts = CancellationTokenSource.CreateLinkedTokenSource(shutdown);
+            Cts = new CancellationTokenSource();
+            _shutdownLink = shutdown.Register(Cts.Cancel);
             // Motion and keep-alives flow on Input; clipboards and file data on Bulk, so that copying
             // files does not freeze the pointer for the length of the transfer.
             Input = Channel.CreateUnbounded<Message>(new UnboundedChannelOptions { SingleReader = true });
@@ -149,6 +154,7 @@ public sealed class KvmServer : ICaptureSink, IDisposable
         public void Close()
         {
             Cts.Cancel();
+            _shutdownLink.Unregister();
             Input.Writer.TryComplete();
             Bulk.Writer.TryComplete();
         }

@@ -5,8 +5,8 @@ namespace FentaRix.Core.Clipboard;
 
 /// <summary>
 /// Turns local clipboard changes into <see cref="ClipboardDataMsg"/> offers, and incoming offers
-/// into local clipboard content. The stamp is adopted after our own write, so it never reads back
-/// as a change.
+/// into local clipboard content. The stamp is adopted after our own write, and a poll during that
+/// write offers nothing, so it never reads back as a change.
 /// </summary>
 public sealed class ClipboardSync
 {
@@ -22,6 +22,9 @@ public sealed class ClipboardSync
     // Starts at "nothing synced", so the machine's existing clipboard is offered on the
     // session's first poll.
     private long _syncedStamp = long.MinValue;
+
+    // Writes of received content still in progress.
+    private int _applying;
 
     private FileOffer? _lastFileOffer;
 
@@ -47,7 +50,7 @@ public sealed class ClipboardSync
         var stamp = _clipboard.ChangeStamp;
         lock (_gate)
         {
-            if (stamp == _syncedStamp) return null;
+            if (stamp == _syncedStamp || _applying > 0) return null;
             _syncedStamp = stamp;
         }
 
@@ -74,8 +77,13 @@ public sealed class ClipboardSync
 
     public async Task ApplyAsync(LocalClipboard content)
     {
-        await _clipboard.WriteAsync(content);
-        lock (_gate) _syncedStamp = _clipboard.ChangeStamp;
+        lock (_gate) _applying++;
+        try
+        {
+            await _clipboard.WriteAsync(content);
+            lock (_gate) _syncedStamp = _clipboard.ChangeStamp;
+        }
+        finally { lock (_gate) _applying--; }
     }
 
     /// <summary>A file offer waiting to be pulled — <see cref="LocalPaths"/> is index-aligned to the manifest entries.</summary>

@@ -60,7 +60,9 @@ public sealed class FileRuleTests : IDisposable
         var sender = new FileSender(manifest.TransferId, manifest, [path], m => { lock (sent) sent.Add(m); return Task.CompletedTask; });
         var running = sender.RunAsync();
 
-        await Task.Delay(500);
+        // Wait for the window to fill however busy the machine is, then make sure it stops there.
+        for (var i = 0; i < 100 && sent.Count < 65; i++) await Task.Delay(100);
+        await Task.Delay(300);
         lock (sent) Assert.Equal(65, sent.Count);
         sender.OnAck(80L * FileSender.ChunkSize);
         await running;

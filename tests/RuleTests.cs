@@ -61,7 +61,7 @@ public sealed class FileRuleTests : IDisposable
         var running = sender.RunAsync();
 
         // Wait for the window to fill however busy the machine is, then make sure it stops there.
-        for (var i = 0; i < 100 && sent.Count < 65; i++) await Task.Delay(100);
+        await Rig.Until(() => { lock (sent) return sent.Count >= 65; }, 10000);
         await Task.Delay(300);
         lock (sent) Assert.Equal(65, sent.Count);
         sender.OnAck(80L * FileSender.ChunkSize);

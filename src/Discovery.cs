@@ -49,13 +49,13 @@ public static class Discovery
         {
             while (true)
             {
-                UdpReceiveResult info;
-                try { info = await udp.ReceiveAsync(stop.Token); }
+                UdpReceiveResult result;
+                try { result = await udp.ReceiveAsync(stop.Token); }
                 // A stray ICMP "port unreachable" from an earlier send can surface here,
                 // and must not end the scan.
                 catch (SocketException) { continue; }
 
-                var msg = Parse(info.Buffer);
+                var msg = Parse(result.Buffer);
                 if (msg is null || msg.Type != Reply) continue;
                 var machine = msg.Name;
                 if (string.IsNullOrEmpty(machine)) continue;
@@ -65,7 +65,7 @@ public static class Discovery
                     continue;
 
                 found[machine] = new DiscoveredComputer(
-                    machine, msg.Role, msg.Os, msg.IsLaptop, info.RemoteEndPoint.Address.ToString(), msg.Port);
+                    machine, msg.Role, msg.Os, msg.IsLaptop, result.RemoteEndPoint.Address.ToString(), msg.Port);
             }
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested) { }

@@ -14,10 +14,10 @@ public static class FileManifestBuilder
         var entries = new List<FileEntry>();
         var localPaths = new List<string>();
 
-        static void Add(string relative, string local, long size, bool isDirectory, List<FileEntry> e, List<string> l)
+        static void Add(string relative, string local, long size, bool isDirectory, List<FileEntry> entries, List<string> localPaths)
         {
-            e.Add(new FileEntry(relative, size, isDirectory));
-            l.Add(local);
+            entries.Add(new FileEntry(relative, size, isDirectory));
+            localPaths.Add(local);
         }
 
         foreach (var raw in roots)

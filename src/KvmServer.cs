@@ -751,10 +751,9 @@ public sealed class KvmServer : ICaptureSink, IDisposable
 
             RaiseStatus();
 
-            var shutdown = conn.Cts.Token;
-            var writer = WriteLoopAsync(conn);
-            var keepAlive = KeepAliveLoopAsync(conn);
-            while (await secure.ReceiveWithTimeoutAsync(shutdown) is { } message)
+            _ = WriteLoopAsync(conn);
+            _ = KeepAliveLoopAsync(conn);
+            while (await secure.ReceiveWithTimeoutAsync(conn.Cts.Token) is { } message)
             {
                 conn.Heard();
                 switch (message)

@@ -53,7 +53,7 @@ public sealed class FileReceiver
             _stream?.Dispose();
             var path = _paths[chunk.Entry];
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            _stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, 64 * 1024);
+            _stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.None, FileSender.ChunkSize);
             _streamEntry = chunk.Entry;
         }
 

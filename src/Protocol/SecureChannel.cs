@@ -47,7 +47,7 @@ public sealed class SecureChannel : IDisposable
         var serverNonce = RandomNumberGenerator.GetBytes(NonceSize);
         await stream.WriteAsync(serverNonce, ct);
         var clientNonce = await ReadHandshakeAsync(stream, NonceSize, ct);
-        var clientProof = await ReadHandshakeAsync(stream, 32, ct);
+        var clientProof = await ReadHandshakeAsync(stream, HMACSHA256.HashSizeInBytes, ct);
         if (!CryptographicOperations.FixedTimeEquals(clientProof, Proof(key, "client", serverNonce, clientNonce)))
             throw new AuthenticationException("Wrong password");
         await stream.WriteAsync(Proof(key, "server", serverNonce, clientNonce), ct);
@@ -62,7 +62,7 @@ public sealed class SecureChannel : IDisposable
         var clientNonce = RandomNumberGenerator.GetBytes(NonceSize);
         await stream.WriteAsync(clientNonce, ct);
         await stream.WriteAsync(Proof(key, "client", serverNonce, clientNonce), ct);
-        var serverProof = await ReadHandshakeAsync(stream, 32, ct);
+        var serverProof = await ReadHandshakeAsync(stream, HMACSHA256.HashSizeInBytes, ct);
         if (!CryptographicOperations.FixedTimeEquals(serverProof, Proof(key, "server", serverNonce, clientNonce)))
             throw new AuthenticationException("The main PC has another password");
         return new SecureChannel(stream,

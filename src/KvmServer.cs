@@ -507,13 +507,13 @@ public sealed class KvmServer : ICaptureSink, IDisposable
                 current.Send(new FindCursorMsg());
 
             var allowedOnRemote = _remoteButtonsDown.Count == 0 && !captured && MaySwitch(_remoteKeysDown);
-            if (_switcher.OnRemoteDelta(deltaX, deltaY, out var x2, out var y2, allowedOnRemote) is { } crossed)
+            if (_switcher.OnRemoteDelta(deltaX, deltaY, out var helperX, out var helperY, allowedOnRemote) is { } crossed)
             {
                 SwitchTo(crossed);
             }
             else if (_clients.TryGetValue(_switcher.Active, out var helper))
             {
-                helper.SendMotion(x2, y2, deltaX, deltaY, _lockedToScreen);
+                helper.SendMotion(helperX, helperY, deltaX, deltaY, _lockedToScreen);
             }
             return true;
         }

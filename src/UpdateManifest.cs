@@ -2,11 +2,11 @@ using System.Collections.Generic;
 
 namespace FentaRix.Core;
 
-/// <summary>Manifesto de atualização.</summary>
+/// <summary>An update manifest.</summary>
 public sealed record UpdateManifest(
     string Version,
     string Notes,
     Dictionary<string, UpdateFile> Files);
 
-/// <summary>Arquivo versionado, com hash e tamanho.</summary>
+/// <summary>A versioned file, with its hash and size.</summary>
 public sealed record UpdateFile(string Name, string Sha256, long Size);

@@ -3,9 +3,9 @@ using System.Text.Json.Serialization;
 namespace FentaRix.Core.Protocol;
 
 /// <summary>
-/// v3.4 — Tasta PC-autoritair in protocol.
-/// Dit is uitdrukkelijk GEEN platformonafhankelijke key taxonomy.
-/// Windows gebruikt vandaag de kern: VK + scanCode + extended.
+/// A key as the PC itself names it, carried as-is in the protocol.
+/// This is expressly NOT a platform-independent key taxonomy.
+/// Windows uses the core today: VK + scanCode + extended.
 /// </summary>
 public readonly record struct PcKey(
     [property: JsonPropertyName("vk")] ushort VirtualKey,

@@ -1,6 +1,6 @@
 namespace FentaRix.Core.Switching;
 
 /// <summary>
-/// Destino de um switch: tela e coordenada de entrada.
+/// Where a switch goes: the screen and the point of entry.
 /// </summary>
 public readonly record struct SwitchTarget(string Screen, int X, int Y);
